@@ -86,7 +86,7 @@ internal static class RayBack
     }
 
     // Check whether a belt bag is currently pocketed in the item-only slot or an item slot
-    private static bool HasWornBag(PlayerControllerB player)
+    internal static bool HasWornBag(PlayerControllerB player)
     {
         if (player.ItemOnlySlot is BeltBagItem && player.ItemOnlySlot.isPocketed)
         {

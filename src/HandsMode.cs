@@ -1,0 +1,9 @@
+namespace FirstPersonView;
+
+// Which arms the first-person view uses while an item is held
+public enum HandsMode
+{
+    Vanilla,
+    ThirdPerson,
+    Hybrid
+}

@@ -1,0 +1,145 @@
+// Stand-in for the Unity engine's Animator (UnityEngine.AnimationModule): no clips are played;
+// each layer holds the state, time, transition, weight and clip infos that the host sets, and
+// CrossFadeInFixedTime switches a layer's state.
+using System.Collections.Generic;
+using System.Text;
+
+namespace UnityEngine
+{
+    public sealed class AnimationClip : Object
+    {
+        public float length { get; set; } = 1f;
+    }
+
+    public struct AnimatorStateInfo
+    {
+        public int shortNameHash { get; internal set; }
+        public int fullPathHash { get; internal set; }
+        public float normalizedTime { get; internal set; }
+        public float length { get; internal set; }
+
+        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash;
+    }
+
+    public struct AnimatorClipInfo
+    {
+        public AnimationClip clip { get; internal set; }
+        public float weight { get; internal set; }
+
+        public AnimatorClipInfo(AnimationClip clip, float weight)
+        {
+            this.clip = clip;
+            this.weight = weight;
+        }
+    }
+
+    public class Animator : Behaviour
+    {
+        private sealed class Layer
+        {
+            public AnimatorStateInfo Current;
+            public AnimatorStateInfo Next;
+            public bool InTransition;
+            public float Weight = 1f;
+            public List<AnimatorClipInfo> CurrentClips = new List<AnimatorClipInfo>();
+            public List<AnimatorClipInfo> NextClips = new List<AnimatorClipInfo>();
+        }
+
+        private readonly List<Layer> layers = new List<Layer> { new Layer() };
+        private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+
+        // CRC-32 of the name, as a signed value.
+        public static int StringToHash(string name)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in Encoding.UTF8.GetBytes(name))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+
+            return unchecked((int)~crc);
+        }
+
+        public int layerCount
+        {
+            get => layers.Count;
+            // Stand-in only: the controller's layer count.
+            set
+            {
+                while (layers.Count < value) layers.Add(new Layer { Weight = 0f });
+                if (layers.Count > value) layers.RemoveRange(value, layers.Count - value);
+            }
+        }
+
+        public bool GetBool(int id) => bools.TryGetValue(id, out bool value) && value;
+        public bool GetBool(string name) => GetBool(StringToHash(name));
+        public void SetBool(int id, bool value) => bools[id] = value;
+        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => layers[layer].Current;
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => layers[layer].InTransition ? layers[layer].Next : default;
+        public bool IsInTransition(int layer) => layers[layer].InTransition;
+        public float GetLayerWeight(int layer) => layers[layer].Weight;
+        public void SetLayerWeight(int layer, float weight) => layers[layer].Weight = weight;
+
+        public int GetCurrentAnimatorClipInfoCount(int layer) => layers[layer].CurrentClips.Count;
+
+        public void GetCurrentAnimatorClipInfo(int layer, List<AnimatorClipInfo> clips)
+        {
+            clips.Clear();
+            clips.AddRange(layers[layer].CurrentClips);
+        }
+
+        public void GetNextAnimatorClipInfo(int layer, List<AnimatorClipInfo> clips)
+        {
+            clips.Clear();
+            if (layers[layer].InTransition) clips.AddRange(layers[layer].NextClips);
+        }
+
+        // The blend itself is not played: the layer switches to the new state at its start.
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer)
+        {
+            SetState(layer, stateHashName, 0f);
+            layers[layer].InTransition = false;
+        }
+
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) =>
+            CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer);
+
+        // Stand-in only: what the playing controller would report for a layer.
+        public void SetState(int layer, int shortNameHash, float normalizedTime, params AnimatorClipInfo[] clips)
+        {
+            Layer target = layers[layer];
+            target.Current = new AnimatorStateInfo { shortNameHash = shortNameHash, fullPathHash = shortNameHash, normalizedTime = normalizedTime, length = 1f };
+            target.CurrentClips = new List<AnimatorClipInfo>(clips);
+        }
+
+        public void SetState(int layer, string stateName, float normalizedTime, params AnimatorClipInfo[] clips) =>
+            SetState(layer, StringToHash(stateName), normalizedTime, clips);
+
+        // Stand-in only: starts a blend into another state, or ends the running one.
+        public void SetTransition(int layer, int nextShortNameHash, params AnimatorClipInfo[] clips)
+        {
+            Layer target = layers[layer];
+            target.Next = new AnimatorStateInfo { shortNameHash = nextShortNameHash, fullPathHash = nextShortNameHash, length = 1f };
+            target.NextClips = new List<AnimatorClipInfo>(clips);
+            target.InTransition = true;
+        }
+
+        // Stand-in only: the running blend has ended on its next state.
+        public void FinishTransition(int layer)
+        {
+            Layer target = layers[layer];
+            if (target.Next.shortNameHash != 0)
+            {
+                target.Current = target.Next;
+                target.CurrentClips = target.NextClips;
+            }
+
+            target.Next = default;
+            target.NextClips = new List<AnimatorClipInfo>();
+            target.InTransition = false;
+        }
+    }
+}
