@@ -51,6 +51,7 @@ internal sealed class Host
         var host = new Host(Path.Combine(Path.GetTempPath(), "fpv-tests", Guid.NewGuid().ToString("N")));
         Paths.ConfigPath = Path.Combine(host.Root, "BepInEx", "config");
         Application.persistentDataPath = Path.Combine(host.Root, "persistent");
+        CosmeticRegistry.cosmeticInstances.Clear();
         host.Reload(installed);
         return host;
     }
@@ -67,7 +68,6 @@ internal sealed class Host
         GameObject.DestroyAll();
         Chainloader.PluginInfos.Clear();
         LethalConfigManager.Clear();
-        CosmeticRegistry.cosmeticInstances.Clear();
         foreach (var guid in installed)
             Chainloader.PluginInfos[guid] = new PluginInfo();
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
