@@ -241,20 +241,32 @@ internal static class Program
     {
         Console.WriteLine("== Job 7: interaction ray with a belt bag worn");
         var bag = PlaceholderPlayer.WearBeltBag(player);
-        var item = PlaceholderPlayer.SpawnItem<GrabbableObject>("Key", new Vector3(0f, 0.15f, 0.45f));
-        Frames(1);
+        var item = PlaceholderPlayer.SpawnItem<GrabbableObject>("Key", new Vector3(0f, 0.15f, 0.75f));
+        Sway(70f);
         player.SetHoverTipAndCurrentInteractTrigger();
-        Console.WriteLine($"  eye {player.gameplayCamera.transform.position}, hover ray origin {player.interactRay.origin}, tip '{player.cursorTip}'");
+        Console.WriteLine($"  pitch 70: eye {player.gameplayCamera.transform.position}, hover ray origin {player.interactRay.origin}, tip '{player.cursorTip}'");
+        Sway(60f);
         player.BeginGrabObject();
-        Console.WriteLine($"  grab ray origin {player.interactRay.origin}, grabbing {(player.currentlyGrabbingObject != null ? player.currentlyGrabbingObject.name : "nothing")}");
+        Console.WriteLine($"  pitch 60: grab ray origin {player.interactRay.origin}, grabbing {(player.currentlyGrabbingObject != null ? player.currentlyGrabbingObject.name : "nothing")}");
         player.isGrabbingObjectAnimation = false;
         player.currentlyGrabbingObject = null;
-        item.parentObject = null;
         UnityEngine.Object.Destroy(item.gameObject);
         player.ItemOnlySlot = null;
         UnityEngine.Object.Destroy(bag.gameObject);
         player.cameraUp = 0f;
         Frames(10);
+    }
+
+    // The head sways a degree either side of the pitch, so the shift can follow the need there.
+    private static void Sway(float pitch)
+    {
+        for (var i = 0; i < 120; i++)
+        {
+            player.cameraUp = pitch + (i % 2 == 0 ? 1f : -1f);
+            Frames(1);
+        }
+        player.cameraUp = pitch;
+        Frames(1);
     }
 
     private static void Cosmetics()

@@ -107,6 +107,22 @@ internal sealed class Host
     }
 
     /// <summary>
+    /// Looks to the pitch, then sways the head a degree either side of it for a while, which lets
+    /// the shift follow the need at that pitch.
+    /// </summary>
+    public void Settle(float pitch, int frames)
+    {
+        LookTo(pitch);
+        for (var i = 0; i < frames; i++)
+        {
+            Player.cameraUp = pitch + (i % 2 == 0 ? 1f : -1f);
+            Frames(1);
+        }
+        Player.cameraUp = pitch;
+        Frames(1);
+    }
+
+    /// <summary>
     /// Runs one frame and returns what <paramref name="read"/> saw as each camera began to render,
     /// after the plug-in's own passes.
     /// </summary>

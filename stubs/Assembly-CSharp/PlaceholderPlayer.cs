@@ -26,7 +26,7 @@ public static class PlaceholderPlayer
         player.playerBodyAnimator.layerCount = 6;
         player.playerBodyAnimator.SetState(0, "Idle1", 0f, new AnimatorClipInfo(new AnimationClip { name = "Idle1" }, 1f));
 
-        player.cameraContainer = Child("CameraContainer", model.Metarig, new Vector3(0f, 1.64f, 0.03f));
+        player.cameraContainer = Child("CameraContainer", model.Metarig, new Vector3(0f, 1.64f, -0.02f));
         player.gameplayCamera = Child("MainCamera", player.cameraContainer, Vector3.zero).gameObject.AddComponent<Camera>();
         player.gameplayCamera.fieldOfView = 66f;
         player.gameplayCamera.nearClipPlane = 0.05f;
