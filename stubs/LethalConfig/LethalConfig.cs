@@ -16,11 +16,6 @@ namespace LethalConfig
         // An item for an entry already in the menu is ignored.
         public static void AddConfigItem(BaseConfigItem configItem)
         {
-            if (configItem == null)
-            {
-                throw new ArgumentNullException(nameof(configItem));
-            }
-
             foreach (BaseConfigItem item in items)
             {
                 if (item.BaseConfigEntry == configItem.BaseConfigEntry)
@@ -42,15 +37,11 @@ namespace LethalConfig.ConfigItems
     {
         protected BaseConfigItem(ConfigEntryBase configEntry, bool requiresRestart)
         {
-            BaseConfigEntry = configEntry ?? throw new ArgumentNullException(nameof(configEntry));
-            RequiresRestart = requiresRestart;
+            BaseConfigEntry = configEntry;
         }
 
         public ConfigEntryBase BaseConfigEntry { get; }
-        public bool RequiresRestart { get; }
-        public string Section => BaseConfigEntry.Definition.Section;
         public string Name => BaseConfigEntry.Definition.Key;
-        public string Description => BaseConfigEntry.Description.Description;
     }
 
     public class FloatSliderConfigItem : BaseConfigItem

@@ -8,17 +8,12 @@ namespace UnityEngine
 {
     public sealed class AnimationClip : Object
     {
-        public float length { get; set; } = 1f;
     }
 
     public struct AnimatorStateInfo
     {
         public int shortNameHash { get; internal set; }
-        public int fullPathHash { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
-
-        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash;
     }
 
     public struct AnimatorClipInfo
@@ -111,7 +106,7 @@ namespace UnityEngine
         public void SetState(int layer, int shortNameHash, float normalizedTime, params AnimatorClipInfo[] clips)
         {
             Layer target = layers[layer];
-            target.Current = new AnimatorStateInfo { shortNameHash = shortNameHash, fullPathHash = shortNameHash, normalizedTime = normalizedTime, length = 1f };
+            target.Current = new AnimatorStateInfo { shortNameHash = shortNameHash, normalizedTime = normalizedTime };
             target.CurrentClips = new List<AnimatorClipInfo>(clips);
         }
 
@@ -122,7 +117,7 @@ namespace UnityEngine
         public void SetTransition(int layer, int nextShortNameHash, params AnimatorClipInfo[] clips)
         {
             Layer target = layers[layer];
-            target.Next = new AnimatorStateInfo { shortNameHash = nextShortNameHash, fullPathHash = nextShortNameHash, length = 1f };
+            target.Next = new AnimatorStateInfo { shortNameHash = nextShortNameHash };
             target.NextClips = new List<AnimatorClipInfo>(clips);
             target.InTransition = true;
         }

@@ -39,9 +39,6 @@ namespace UnityEngine
             center = (low + high) * 0.5f;
             extents = (high - low) * 0.5f;
         }
-
-        public bool Contains(Vector3 point) =>
-            point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
     }
 
     public sealed class Mesh : Object
@@ -127,8 +124,6 @@ namespace UnityEngine
             into.Clear();
             into.AddRange(GetTriangles(submesh));
         }
-
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
 
         public uint GetIndexCount(int submesh) => (uint)submeshes[submesh].Length;
 

@@ -40,7 +40,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
@@ -55,8 +54,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = default;
@@ -75,12 +72,6 @@ namespace UnityEngine
 
             return found;
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) =>
-            Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask);
 
         // Slab test; a ray that starts inside the box does not hit it, as in the engine.
         private static bool Intersect(Ray ray, Bounds box, out float distance)

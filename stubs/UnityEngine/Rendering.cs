@@ -69,14 +69,11 @@ namespace UnityEngine
 
         // The stand-in's shaders declare whatever properties have been set on the material.
         public bool HasProperty(int id) => floats.ContainsKey(id);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public float GetFloat(int id) => floats.TryGetValue(id, out float value) ? value : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int id) => (int)GetFloat(id);
         public void SetFloat(int id, float value) => floats[id] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetInt(int id, int value) => floats[id] = value;
-        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
 
         public void CopyPropertiesFromMaterial(Material source)
         {
@@ -97,18 +94,11 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
         public Material[] sharedMaterials
         {
             get => (Material[])materials.Clone();
             set => materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone();
-        }
-
-        public Material sharedMaterial
-        {
-            get => materials.Length > 0 ? materials[0] : null;
-            set => materials = new[] { value };
         }
 
         public void GetSharedMaterials(List<Material> into)
@@ -123,11 +113,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -190,14 +175,7 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     public class LODGroup : Component
@@ -222,11 +200,7 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float aspect { get; set; } = 16f / 9f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
-        public int cullingMask { get; set; } = -1;
-
-        public static Camera main { get; set; }
     }
 }
 

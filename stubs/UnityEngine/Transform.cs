@@ -1,11 +1,10 @@
 // Stand-in for the Unity engine's Transform (UnityEngine.CoreModule): keeps its parent, children
 // and local position, rotation and scale, and derives the world pose and matrices from them.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform parentValue;
         private readonly List<Transform> children = new List<Transform>();
@@ -33,8 +32,6 @@ namespace UnityEngine
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -68,18 +65,6 @@ namespace UnityEngine
             set => localRotation = parentValue != null ? Quaternion.Inverse(parentValue.rotation) * value : value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale => parentValue != null ? Vector3.Scale(parentValue.lossyScale, localScale) : localScale;
 
         public Vector3 right => rotation * Vector3.right;
@@ -103,23 +88,9 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            localPosition = position;
-            localRotation = rotation;
-        }
-
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
-
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-
         // "a/b/c" walks down by name, one level a part.
         public Transform Find(string path)
         {
@@ -150,7 +121,5 @@ namespace UnityEngine
                 if (t == other) return true;
             return false;
         }
-
-        public int GetSiblingIndex() => parentValue != null ? parentValue.children.IndexOf(this) : 0;
     }
 }
