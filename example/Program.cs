@@ -148,30 +148,32 @@ internal static class Program
     {
         Console.WriteLine("== Job 4: held item copy and pickup pose");
         var item = PlaceholderPlayer.SpawnItem<GrabbableObject>("Flashlight", new Vector3(0f, 0.15f, 0.9f));
-        player.cameraUp = 40f;
+        player.cameraUp = 56f;
         Frames(1);
         player.BeginGrabObject();
         Frames(1);
-        var hand = player.serverItemHolder;
-        Players.GetHeldPose(hand, item.itemProperties, out var pose, out _);
-        Console.WriteLine($"  grabbing: item at {item.transform.position}, body hand pose {pose}");
+        Players.GetHeldPose(player.serverItemHolder, item.itemProperties, out var pose, out _);
+        Console.WriteLine($"  grabbing {player.currentlyGrabbingObject?.name}: item at {item.transform.position}, body hand pose {pose}");
         PlaceholderPlayer.Hold(player, item);
-        var drawn = new Dictionary<Camera, string>();
+        var source = item.GetComponentInChildren<MeshRenderer>();
+        PrintEachCamera(_ =>
+        {
+            var copy = GameObject.Find("FPVHeldItemCopy");
+            var view = copy.GetComponentsInChildren<MeshRenderer>().Single(r => r.shadowCastingMode == ShadowCastingMode.Off);
+            return $"item {(source.forceRenderingOff ? "hidden" : "drawn")} at {item.transform.position}, "
+                + $"copy {(view.enabled && !view.forceRenderingOff ? "drawn" : "hidden")} at {copy.transform.position}";
+        });
+        Drop(item);
+        player.cameraUp = 0f;
+    }
+
+    // Runs a frame and prints what the reader saw as each camera began to render.
+    private static void PrintEachCamera(Func<Camera, string> read)
+    {
+        void Record(ScriptableRenderContext context, Camera camera) => Console.WriteLine($"  {camera.name}: {read(camera)}");
         RenderPipelineManager.beginCameraRendering += Record;
         Frames(1);
         RenderPipelineManager.beginCameraRendering -= Record;
-        foreach (var pair in drawn)
-            Console.WriteLine($"  {pair.Key.name}: {pair.Value}");
-        Drop(item);
-        player.cameraUp = 0f;
-
-        void Record(ScriptableRenderContext context, Camera camera)
-        {
-            var copy = GameObject.Find("FPVHeldItemCopy");
-            var source = item.GetComponentInChildren<MeshRenderer>();
-            drawn[camera] = $"item {(source.forceRenderingOff ? "hidden" : "drawn")} at {item.transform.position}, "
-                + (copy != null ? $"copy {(copy.GetComponentsInChildren<MeshRenderer>().Any(r => r.enabled && !r.forceRenderingOff && r.shadowCastingMode == ShadowCastingMode.Off) ? "drawn" : "hidden")} at {copy.transform.position}" : "no copy");
-        }
     }
 
     private static void Swing()
@@ -280,22 +282,12 @@ internal static class Program
         var application = player.transform.Find("ScavengerModel/metarig").gameObject.AddComponent<CosmeticApplication>();
         foreach (var id in new[] { "hat", "chestplate", "watch", "hoodie" })
             application.ApplyCosmetic(id, true);
-        var drawn = new Dictionary<Camera, string>();
-        RenderPipelineManager.beginCameraRendering += Record;
-        Frames(1);
-        RenderPipelineManager.beginCameraRendering -= Record;
-        foreach (var pair in drawn)
-            Console.WriteLine($"  {pair.Key.name}: {pair.Value}");
-
-        void Record(ScriptableRenderContext context, Camera camera)
+        PrintEachCamera(_ => string.Join(", ", application.spawnedCosmetics.Select(c =>
         {
-            drawn[camera] = string.Join(", ", application.spawnedCosmetics.Select(c =>
-            {
-                var renderer = c.GetComponentInChildren<Renderer>();
-                var shown = renderer.enabled ? "drawn" : "hidden";
-                return renderer is SkinnedMeshRenderer skinned ? $"{c.cosmeticId} {shown} with '{skinned.sharedMesh.name}'" : $"{c.cosmeticId} {shown}";
-            }));
-        }
+            var renderer = c.GetComponentInChildren<Renderer>();
+            var shown = renderer.enabled ? "drawn" : "hidden";
+            return renderer is SkinnedMeshRenderer skinned ? $"{c.cosmeticId} {shown} with '{skinned.sharedMesh.name}'" : $"{c.cosmeticId} {shown}";
+        })));
     }
 
     // A blank cosmetic: a box, or a skinned shell rigged to the neck and head bones.
