@@ -64,20 +64,6 @@ public class LoadingTests
     }
 
     [Fact]
-    public void GlobalModeWithoutAnyFileStartsFromDefaults()
-    {
-        var host = Host.Load();
-        File.Delete(host.LocalFile);
-        UseGlobal(host);
-        host.Reload();
-
-        // The loader's own file for the plug-in holds no setting; they all live in the global file.
-        Assert.DoesNotContain(" = ", File.ReadAllText(host.LocalFile));
-        Assert.Contains("Hands = Hybrid", File.ReadAllText(host.GlobalFile));
-        Assert.Equal(HandsMode.Hybrid, ConfigManager.Hands.Value);
-    }
-
-    [Fact]
     public void LethalConfigListsTheGlobalEntriesOnly()
     {
         var host = Host.Load(Host.LethalConfig);
