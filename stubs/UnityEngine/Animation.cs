@@ -68,9 +68,8 @@ namespace UnityEngine
         }
 
         public bool GetBool(int id) => bools.TryGetValue(id, out bool value) && value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
+        // Stand-in only: the controller's parameter as the host sets it.
         public void SetBool(int id, bool value) => bools[id] = value;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => layers[layer].Current;
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => layers[layer].InTransition ? layers[layer].Next : default;
@@ -99,9 +98,6 @@ namespace UnityEngine
             layers[layer].InTransition = false;
         }
 
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) =>
-            CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer);
-
         // Stand-in only: what the playing controller would report for a layer.
         public void SetState(int layer, int shortNameHash, float normalizedTime, params AnimatorClipInfo[] clips)
         {
@@ -113,28 +109,13 @@ namespace UnityEngine
         public void SetState(int layer, string stateName, float normalizedTime, params AnimatorClipInfo[] clips) =>
             SetState(layer, StringToHash(stateName), normalizedTime, clips);
 
-        // Stand-in only: starts a blend into another state, or ends the running one.
+        // Stand-in only: starts a blend into another state.
         public void SetTransition(int layer, int nextShortNameHash, params AnimatorClipInfo[] clips)
         {
             Layer target = layers[layer];
             target.Next = new AnimatorStateInfo { shortNameHash = nextShortNameHash };
             target.NextClips = new List<AnimatorClipInfo>(clips);
             target.InTransition = true;
-        }
-
-        // Stand-in only: the running blend has ended on its next state.
-        public void FinishTransition(int layer)
-        {
-            Layer target = layers[layer];
-            if (target.Next.shortNameHash != 0)
-            {
-                target.Current = target.Next;
-                target.CurrentClips = target.NextClips;
-            }
-
-            target.Next = default;
-            target.NextClips = new List<AnimatorClipInfo>();
-            target.InTransition = false;
         }
     }
 }

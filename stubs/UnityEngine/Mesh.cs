@@ -104,12 +104,6 @@ namespace UnityEngine
 
         public int[] triangles
         {
-            get
-            {
-                var all = new List<int>();
-                foreach (int[] list in submeshes) all.AddRange(list);
-                return all.ToArray();
-            }
             set
             {
                 subMeshCount = 1;
@@ -118,12 +112,6 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => Copy(submeshes[submesh]);
-
-        public void GetTriangles(List<int> into, int submesh)
-        {
-            into.Clear();
-            into.AddRange(GetTriangles(submesh));
-        }
 
         public uint GetIndexCount(int submesh) => (uint)submeshes[submesh].Length;
 

@@ -14,17 +14,8 @@ namespace UnityEngine
             directionValue = direction.normalized;
         }
 
-        public Vector3 origin
-        {
-            get => originValue;
-            set => originValue = value;
-        }
-
-        public Vector3 direction
-        {
-            get => directionValue;
-            set => directionValue = value.normalized;
-        }
+        public Vector3 origin => originValue;
+        public Vector3 direction => directionValue;
 
         public Vector3 GetPoint(float distance) => originValue + directionValue * distance;
     }
@@ -32,9 +23,7 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
@@ -65,7 +54,7 @@ namespace UnityEngine
                 {
                     if (!collider.enabled || !Intersect(ray, collider.bounds, out float distance) || distance > maxDistance) continue;
                     if (found && distance >= hitInfo.distance) continue;
-                    hitInfo = new RaycastHit { collider = collider, distance = distance, point = ray.GetPoint(distance) };
+                    hitInfo = new RaycastHit { collider = collider, distance = distance };
                     found = true;
                 }
             }

@@ -55,17 +55,13 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
 
         public Material(Material source)
         {
-            shader = source.shader;
             name = source.name;
             CopyPropertiesFromMaterial(source);
         }
-
-        public Shader shader { get; set; }
 
         // The stand-in's shaders declare whatever properties have been set on the material.
         public bool HasProperty(int id) => floats.ContainsKey(id);
@@ -180,14 +176,9 @@ namespace UnityEngine
 
     public class LODGroup : Component
     {
-        private LOD[] lods = Array.Empty<LOD>();
-
-        // -1 while the group picks its level by distance.
-        public int forcedLevel { get; private set; } = -1;
-
-        public LOD[] GetLODs() => (LOD[])lods.Clone();
-        public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
-        public void ForceLOD(int index) => forcedLevel = index;
+        // No prop or cosmetic here has levels of detail, and nothing picks a level by distance.
+        public LOD[] GetLODs() => Array.Empty<LOD>();
+        public void ForceLOD(int index) { }
     }
 
     public class Light : Behaviour
