@@ -81,7 +81,7 @@ internal static class LocalBodyViewController
             SwingReturn.Apply(state, player);
             SwingTorsoSmoothing.Apply(state, player);
             UpdateShift(state, player);
-            UpdateEye(state, player);
+            UpdateEye(state);
             UpdateRayGate(state, player);
             VisorGlass.Apply(player.localVisor);
         }
@@ -214,9 +214,7 @@ internal static class LocalBodyViewController
         var container = player.cameraContainer;
         var frame = Time.frameCount;
 
-        var emoting = TooManyEmotesCompat.TryGetEmote(player, out var emote, out var emotePhase, out var emoteBlend);
-        state.Emote.TickFrame = frame;
-        if (emoting)
+        if (TooManyEmotesCompat.TryGetEmote(player, out var emote, out var emotePhase, out var emoteBlend))
             state.Emote.Frame = frame;
         shift.Pose.Update(player, emote, emotePhase, emoteBlend);
 
@@ -247,7 +245,6 @@ internal static class LocalBodyViewController
         if (hasPoints && shift.Pose.CanSample)
             shift.Samples.Add(key, shift.Pose.Phase, shift.Offsets, pivot, 0f, pitch, yaw);
         var target = Mathf.Max(need, Mathf.Max(shift.Samples.GetEnvelope(key, view), shift.Samples.GetRamp(key, view)));
-        shift.EnvOld = shift.Env;
         shift.Env = target;
 
         // The head offset is the eye's place above the head base.
@@ -263,11 +260,8 @@ internal static class LocalBodyViewController
         shift.LastRotation = rotation;
         shift.LastOffset = offset;
         shift.MotionFrame = frame;
-        shift.LastLook = pitch;
-        shift.LastYaw = yaw;
 
         shift.Value = target > shift.Value ? Mathf.Min(target, shift.Value + cap) : Mathf.Max(target, shift.Value - release);
-        shift.Running = shift.Value > 0f;
 
         // The hips go back along the view flattened onto the container's ground plane, less what the
         // eye already stands ahead of the head base.
@@ -275,14 +269,13 @@ internal static class LocalBodyViewController
         shift.BackDir = flat.sqrMagnitude > 1e-6f ? flat.normalized : container.forward;
         shift.Travel = Mathf.Max(0f, Vector3.Dot(offset, shift.BackDir));
         shift.BackAmount = BodyBack.GetAmount(shift.Value * (1f - FirstPersonViewApi.ExternalSuppression), shift.Travel);
-        shift.BackFrame = frame;
     }
 
     /// <summary>
     /// Records the eye's place on the head bone once the pose has settled, and checks it against the
     /// game camera every frame after.
     /// </summary>
-    private static void UpdateEye(LocalBodyState state, PlayerControllerB player)
+    private static void UpdateEye(LocalBodyState state)
     {
         var eye = state.Eye;
         var camera = state.GameplayCamera.transform.position;
@@ -291,7 +284,6 @@ internal static class LocalBodyViewController
             if (!state.Shift.Pose.CanSample)
                 return;
             eye.BoneLocal = state.HeadBone.InverseTransformPoint(camera);
-            eye.Local = player.cameraContainer.InverseTransformPoint(camera);
             eye.SettledTime = Time.time;
             eye.Captured = true;
         }
