@@ -32,7 +32,6 @@ internal sealed class LocalBodyState
     public readonly ClearanceState Clearance = new ClearanceState();
     public readonly ShiftState Shift = new ShiftState();
     public readonly EyeAnchorState Eye = new EyeAnchorState();
-    public readonly EmoteState Emote = new EmoteState();
     public readonly CapGate RayGate = new CapGate();
     /// <summary>
     /// NeckCap's apex and two rim points for the ray gate, built from OriginalBodyMesh at NeckVersion.

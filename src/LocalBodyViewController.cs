@@ -214,8 +214,7 @@ internal static class LocalBodyViewController
         var container = player.cameraContainer;
         var frame = Time.frameCount;
 
-        if (TooManyEmotesCompat.TryGetEmote(player, out var emote, out var emotePhase, out var emoteBlend))
-            state.Emote.Frame = frame;
+        TooManyEmotesCompat.TryGetEmote(player, out var emote, out var emotePhase, out var emoteBlend);
         shift.Pose.Update(player, emote, emotePhase, emoteBlend);
 
         // Pitch is positive looking down; both angles are measured in the camera container.

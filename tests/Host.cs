@@ -65,6 +65,7 @@ internal sealed class Host
         LocalBodyViewController.Reset();
         FirstPersonViewApi.ExternalSuppression = 0f;
         typeof(MoreCompanyCompat).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        typeof(LethalConfigCompat).GetField("_present", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         GameObject.DestroyAll();
         Chainloader.PluginInfos.Clear();
         LethalConfigManager.Clear();

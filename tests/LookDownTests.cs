@@ -223,7 +223,6 @@ public class LookDownTests
         Assert.Equal(Animator.StringToHash("Dance"), pose.Key.Emote);
         Assert.Equal(Posture.Other, pose.Key.GetPosture());
         Assert.True(pose.CanSample);
-        Assert.Equal(Time.frameCount, host.State.Emote.Frame);
 
         // While the emote still blends in, the pose is not sampled.
         controller.animator.SetTransition(0, Animator.StringToHash("Dance2"));
