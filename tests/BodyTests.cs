@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Xunit;
@@ -53,6 +55,22 @@ public class BodyTests
         Assert.False(player.thisPlayerModelArms.enabled);
         Assert.Equal(headless.vertexCount, armless.vertexCount);
         Assert.True(armless.GetIndexCount(0) < headless.GetIndexCount(0));
+
+        // An unlisted two-handed item gets the vanilla arms.
+        var crate = PlaceholderPlayer.SpawnItem<GrabbableObject>("Crate", Vector3.zero);
+        crate.itemProperties.twoHanded = true;
+        PlaceholderPlayer.Hold(player, crate);
+        host.Frames(1);
+        Assert.True(FirstPersonBody.VanillaArmsShown);
+
+        // An item in both lists gets the vanilla arms, with the warning logged once.
+        var warnings = new List<string>();
+        Plugin.Log.LogEvent += (_, e) => { if (e.Level == LogLevel.Warning) warnings.Add(e.Data.ToString()); };
+        ConfigManager.BodyArmsItems.Value = "Boombox, Flashlight";
+        PlaceholderPlayer.Hold(player, flashlight);
+        host.Frames(2);
+        Assert.True(FirstPersonBody.VanillaArmsShown);
+        Assert.Single(warnings, w => w.Contains("'Flashlight'"));
     }
 
     [Fact]

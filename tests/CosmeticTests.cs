@@ -19,7 +19,7 @@ public class CosmeticTests
         return application;
     }
 
-    // A blank box, or a shell skinned to the neck and the head bone.
+    // A blank box, or a shell skinned to the neck and the head bone with a plain trim.
     private static CosmeticInstance Prefab(string id, CosmeticType type, bool rigged)
     {
         var prefab = new GameObject(id);
@@ -47,6 +47,7 @@ public class CosmeticTests
         var skinned = model.AddComponent<SkinnedMeshRenderer>();
         skinned.sharedMesh = mesh;
         skinned.bones = new[] { neck, head };
+        new GameObject("Trim").AddComponent<MeshRenderer>().transform.SetParent(prefab.transform, false);
         return instance;
     }
 
@@ -77,12 +78,24 @@ public class CosmeticTests
         seen = host.Render(_ => Drawn(application));
         Assert.Equal("hat,vest", seen[player.gameplayCamera]);
 
+        ConfigManager.ShowCosmetics.Value = false;
+        host.Frames(1);
+        seen = host.Render(_ => Drawn(application));
+        Assert.Equal("", seen[player.gameplayCamera]);
+        Assert.Equal("hat,vest,scarf,watch", seen[host.Other]);
+
         // Held back by another mod, the cosmetics go with the body for every camera.
         FirstPersonViewApi.ExternalSuppression = 1f;
         host.Frames(1);
         seen = host.Render(_ => Drawn(application));
         Assert.Equal("", seen[player.gameplayCamera]);
         Assert.Equal("", seen[host.Other]);
+
+        // With the compatibility off they are given back inactive, their renderers on.
+        ConfigManager.EnableMoreCompanyCompatibility.Value = false;
+        host.Frames(1);
+        Assert.All(application.spawnedCosmetics, c => Assert.False(c.gameObject.activeSelf));
+        Assert.All(application.spawnedCosmetics, c => Assert.True(c.GetComponentInChildren<Renderer>(true).enabled));
     }
 
     [Fact]
@@ -103,6 +116,11 @@ public class CosmeticTests
         var proxy = GameObject.Find("FPVCosmeticShadowProxy").GetComponent<SkinnedMeshRenderer>();
         Assert.Same(original, proxy.sharedMesh);
         Assert.Equal(ShadowCastingMode.ShadowsOnly, proxy.shadowCastingMode);
+        // The cosmetic that the plug-in draws headless stays whole with ShowCosmetics off.
+        var trim = application.spawnedCosmetics[0].transform.Find("Trim").GetComponent<MeshRenderer>();
+        ConfigManager.ShowCosmetics.Value = false;
+        host.Frames(1);
+        Assert.Equal((true, true), host.Render(_ => (skinned.enabled, trim.enabled))[player.gameplayCamera]);
 
         StartOfRound.Instance.EndOfGame();
         Assert.Same(original, skinned.sharedMesh);

@@ -51,6 +51,10 @@ public class ItemTests
         ConfigManager.ItemInBodyHand.Value = false;
         host.Frames(1);
         Assert.Null(GameObject.Find("FPVHeldItemCopy"));
+        ConfigManager.ItemInBodyHand.Value = true;
+        ConfigManager.VanillaArmsItems.Value = "";
+        host.Frames(1);
+        Assert.Null(GameObject.Find("FPVHeldItemCopy"));
     }
 
     [Fact]
