@@ -9,11 +9,6 @@ public sealed class PlaceholderModel
 {
     public Transform ModelRoot;
     public Transform Metarig;
-    public Transform Hips;
-    public Transform Neck;
-    public Transform Head;
-    public Transform UpperArmL;
-    public Transform UpperArmR;
     public Transform HandR;
     public SkinnedMeshRenderer Body;
 
@@ -62,28 +57,28 @@ public sealed class PlaceholderModel
         var model = new PlaceholderModel();
         model.ModelRoot = AddBone("ScavengerModel", playerRoot, 0f, 0f);
         model.Metarig = AddBone("metarig", model.ModelRoot, 0f, 0f);
-        model.Hips = AddBone("spine", model.Metarig, 0f, 1.00f);
-        var spine1 = AddBone("spine.001", model.Hips, 0f, 0.15f);
+        var hips = AddBone("spine", model.Metarig, 0f, 1.00f);
+        var spine1 = AddBone("spine.001", hips, 0f, 0.15f);
         var spine2 = AddBone("spine.002", spine1, 0f, 0.15f);
-        model.Neck = AddBone("spine.003", spine2, 0f, 0.15f);
-        model.Head = AddBone("spine.004", model.Neck, 0f, 0.05f);
-        var shoulderL = AddBone("shoulder.L", model.Neck, -0.04f, -0.02f);
-        model.UpperArmL = AddBone("arm.L_upper", shoulderL, -0.19f, -0.06f);
-        var lowerL = AddBone("arm.L_lower", model.UpperArmL, 0f, -0.27f);
+        var neck = AddBone("spine.003", spine2, 0f, 0.15f);
+        var head = AddBone("spine.004", neck, 0f, 0.05f);
+        var shoulderL = AddBone("shoulder.L", neck, -0.04f, -0.02f);
+        var upperL = AddBone("arm.L_upper", shoulderL, -0.19f, -0.06f);
+        var lowerL = AddBone("arm.L_lower", upperL, 0f, -0.27f);
         var handL = AddBone("hand.L", lowerL, 0f, -0.25f);
-        var shoulderR = AddBone("shoulder.R", model.Neck, 0.04f, -0.02f);
-        model.UpperArmR = AddBone("arm.R_upper", shoulderR, 0.19f, -0.06f);
-        var lowerR = AddBone("arm.R_lower", model.UpperArmR, 0f, -0.27f);
+        var shoulderR = AddBone("shoulder.R", neck, 0.04f, -0.02f);
+        var upperR = AddBone("arm.R_upper", shoulderR, 0.19f, -0.06f);
+        var lowerR = AddBone("arm.R_lower", upperR, 0f, -0.27f);
         model.HandR = AddBone("hand.R", lowerR, 0f, -0.25f);
-        var thighL = AddBone("thigh.L", model.Hips, -0.09f, -0.06f);
+        var thighL = AddBone("thigh.L", hips, -0.09f, -0.06f);
         var shinL = AddBone("shin.L", thighL, 0f, -0.45f);
-        var thighR = AddBone("thigh.R", model.Hips, 0.09f, -0.06f);
+        var thighR = AddBone("thigh.R", hips, 0.09f, -0.06f);
         var shinR = AddBone("shin.R", thighR, 0f, -0.45f);
 
         var bones = new[]
         {
-            model.Hips, spine1, spine2, model.Neck, model.Head,
-            shoulderL, model.UpperArmL, lowerL, handL, shoulderR, model.UpperArmR, lowerR, model.HandR,
+            hips, spine1, spine2, neck, head,
+            shoulderL, upperL, lowerL, handL, shoulderR, upperR, lowerR, model.HandR,
             thighL, shinL, thighR, shinR,
         };
         var lod = new GameObject("LOD1");
@@ -92,7 +87,7 @@ public sealed class PlaceholderModel
         lod.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
         model.Body = lod.AddComponent<SkinnedMeshRenderer>();
         model.Body.bones = bones;
-        model.Body.rootBone = model.Hips;
+        model.Body.rootBone = hips;
         model.Body.sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "PlaceholderBody" } };
 
         var mesh = BuildMesh();

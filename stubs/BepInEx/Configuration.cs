@@ -1,5 +1,5 @@
 // Stand-in for BepInEx 5's configuration (BepInEx.Configuration): typed settings bound to a real
-// .cfg file ("[Section]" headers, "## description" and "# ..." comments, "Key = Value" lines).
+// .cfg file ("[Section]" headers, "## description" comments, "Key = Value" lines).
 // Values read for keys not bound yet are kept and taken when the key is bound; the file is
 // written after each Bind and each change of a value.
 using System;
@@ -23,9 +23,7 @@ namespace BepInEx.Configuration
         public string Key { get; }
 
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section + "\n" + Key).GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
 
     public sealed class ConfigDescription
@@ -116,23 +114,17 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
-        private readonly BepInPlugin owner;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
 
         // Reads the file when it exists, else writes it at once when saveOnInit is set.
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
-            owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Read();
             else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
 
         // Binding a key again returns the entry already bound.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -156,8 +148,6 @@ namespace BepInEx.Configuration
             var blocks = entries.Values.Select(e => (e.Definition, Text: EntryText(e)))
                 .Concat(orphans.Select(o => (Definition: o.Key, Text: $"{o.Key.Key} = {o.Value}\n")));
             var text = new StringBuilder();
-            if (owner != null)
-                text.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n\n");
             foreach (var section in blocks.GroupBy(b => b.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
                 text.Append($"[{section.Key}]\n\n");
@@ -186,9 +176,6 @@ namespace BepInEx.Configuration
             var text = new StringBuilder();
             foreach (string line in entry.Description.Description.Split('\n').Where(l => l.Length > 0))
                 text.Append("## ").Append(line).Append('\n');
-            text.Append($"# Setting type: {entry.SettingType.Name}\n# Default value: {ConfigEntryBase.ToText(entry.DefaultValue)}\n");
-            if (entry.SettingType.IsEnum)
-                text.Append($"# Acceptable values: {string.Join(", ", Enum.GetNames(entry.SettingType))}\n");
             return text.Append($"{entry.Definition.Key} = {entry.GetSerializedValue()}\n").ToString();
         }
     }

@@ -36,12 +36,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public static class MetadataHelper
@@ -78,7 +73,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -88,7 +82,7 @@ namespace BepInEx
             BepInPlugin metadata = MetadataHelper.GetMetadata(this)
                 ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute.");
 
-            // Records this instance in the loaded-plug-in table, reusing a record the host put there.
+            // Records this plug-in in the loaded-plug-in table, reusing a record the host put there.
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
             {
                 info = new PluginInfo { Metadata = metadata };
@@ -96,13 +90,10 @@ namespace BepInEx
             }
 
             info.Metadata ??= metadata;
-            info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }

@@ -16,16 +16,15 @@ namespace TooManyEmotes
         public static Dictionary<PlayerControllerB, EmoteControllerPlayer> allPlayerEmoteControllers =
             new Dictionary<PlayerControllerB, EmoteControllerPlayer>();
 
-        public PlayerControllerB playerController;
         public Animator animator;
         public bool isPerformingEmote;
         public UnlockableEmote performingEmote;
 
         private void Awake()
         {
-            playerController = GetComponentInParent<PlayerControllerB>();
+            var player = GetComponentInParent<PlayerControllerB>();
             animator = gameObject.AddComponent<Animator>();
-            if (playerController != null) allPlayerEmoteControllers[playerController] = this;
+            if (player != null) allPlayerEmoteControllers[player] = this;
         }
 
         public void PerformEmote(UnlockableEmote emote)

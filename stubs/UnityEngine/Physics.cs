@@ -16,8 +16,6 @@ namespace UnityEngine
 
         public Vector3 origin => originValue;
         public Vector3 direction => directionValue;
-
-        public Vector3 GetPoint(float distance) => originValue + directionValue * distance;
     }
 
     public struct RaycastHit
@@ -35,7 +33,7 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
+        public Vector3 center { get; } = Vector3.zero;
         public Vector3 size { get; set; } = Vector3.one;
 
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));

@@ -10,8 +10,7 @@ namespace UnityEngine
 {
     public enum MotionVectorGenerationMode
     {
-        Camera,
-        Object,
+        Object = 1,
         ForceNoMotion,
     }
 
@@ -20,12 +19,11 @@ namespace UnityEngine
         OneBone = 1,
         TwoBones = 2,
         FourBones = 4,
-        Unlimited = 255,
     }
 
     public static class QualitySettings
     {
-        public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
+        public static SkinWeights skinWeights { get; } = SkinWeights.FourBones;
     }
 
     public sealed class Shader : Object
@@ -89,7 +87,8 @@ namespace UnityEngine
         public uint renderingLayerMask { get; set; } = 1;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
+        private MotionVectorGenerationMode motionVectors = MotionVectorGenerationMode.Object;
+        public MotionVectorGenerationMode motionVectorGenerationMode { set => motionVectors = value; }
 
         public Material[] sharedMaterials
         {
@@ -189,9 +188,9 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float aspect { get; set; } = 16f / 9f;
+        public float aspect { get; } = 16f / 9f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public bool orthographic { get; set; }
+        public bool orthographic { get; }
     }
 }
 
@@ -201,33 +200,22 @@ namespace UnityEngine.Rendering
     {
         Off,
         On,
-        TwoSided,
-        ShadowsOnly,
+        ShadowsOnly = 3,
     }
 
     public enum LightProbeUsage
     {
-        Off,
-        BlendProbes,
+        BlendProbes = 1,
     }
 
     public enum ReflectionProbeUsage
     {
-        Off,
-        BlendProbes,
+        BlendProbes = 1,
     }
 
     public enum CompareFunction
     {
-        Disabled,
-        Never,
-        Less,
-        Equal,
-        LessEqual,
-        Greater,
-        NotEqual,
-        GreaterEqual,
-        Always,
+        Always = 8,
     }
 
     public struct ScriptableRenderContext
