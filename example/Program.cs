@@ -36,6 +36,7 @@ internal static class Program
         Console.WriteLine("== Job 1: load with this profile's settings");
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         PrintSettings(root);
+        Console.WriteLine($"  published cosmetic ids: '{ConfigManager.InstalledCosmeticIds.Value}'");
 
         player = PlaceholderPlayer.Spawn();
         player.ConnectClientToPlayerObject();
@@ -44,7 +45,19 @@ internal static class Program
         external.transform.position = new Vector3(0f, 1.5f, 3f);
         external.transform.rotation = Quaternion.LookRotation(Vector3.back);
         cameras = new List<Camera> { player.gameplayCamera, external };
+        // The round's item list: an item that aims with itself, a plain one and a two-handed one,
+        // kept as inactive prefabs.
+        foreach (var item in new[] { PlaceholderPlayer.SpawnItem<FlashlightItem>("Pro-flashlight", Vector3.zero),
+                     PlaceholderPlayer.SpawnItem<GrabbableObject>("Cup", Vector3.zero), PlaceholderPlayer.SpawnItem<GrabbableObject>("Large axle", Vector3.zero) })
+        {
+            item.itemProperties.twoHanded = item.name == "Large axle";
+            item.gameObject.SetActive(false);
+            StartOfRound.Instance.allItemsList.itemsList.Add(item.itemProperties);
+        }
         Frames(1);
+        Console.WriteLine("== Job 11: installed item names, once the round's item list exists");
+        Console.WriteLine($"  VanillaArmsItems: '{ConfigManager.VanillaArmsItems.Value}'");
+        Console.WriteLine($"  InstalledItemNames: '{ConfigManager.InstalledItemNames.Value}'");
         // Subscribed after the plug-in's hooks, so each camera is seen as the plug-in left it.
         RenderPipelineManager.beginCameraRendering += (_, camera) => Seen[camera] = Describe(camera);
 
@@ -70,7 +83,14 @@ internal static class Program
     private static void Install(HashSet<string> installed)
     {
         if (installed.Contains("morecompany"))
+        {
             Chainloader.PluginInfos["me.swipez.melonloader.morecompany"] = new PluginInfo();
+            // MoreCompany loads first and registers its cosmetics at its own start.
+            Register("hat", CosmeticType.HAT, false);
+            Register("chestplate", CosmeticType.CHEST, false);
+            Register("watch", CosmeticType.RIGHT_LOWER_ARM, false);
+            Register("hoodie", CosmeticType.CHEST, true);
+        }
         if (installed.Contains("lethalconfig"))
             Chainloader.PluginInfos["ainavt.lc.lethalconfig"] = new PluginInfo();
         // TooManyEmotes and LethalPhones are found by their loaded assemblies.
@@ -274,11 +294,6 @@ internal static class Program
     private static void Cosmetics()
     {
         Console.WriteLine("== Job 10: MoreCompany cosmetics");
-        // Registered by MoreCompany at its own start; the ids are published at the next load.
-        Register("hat", CosmeticType.HAT, false);
-        Register("chestplate", CosmeticType.CHEST, false);
-        Register("watch", CosmeticType.RIGHT_LOWER_ARM, false);
-        Register("hoodie", CosmeticType.CHEST, true);
         var application = player.transform.Find("ScavengerModel/metarig").gameObject.AddComponent<CosmeticApplication>();
         foreach (var id in new[] { "hat", "chestplate", "watch", "hoodie" })
             application.ApplyCosmetic(id, true);
