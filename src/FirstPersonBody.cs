@@ -30,7 +30,6 @@ internal static class FirstPersonBody
 
     public static void Update(LocalBodyState state, bool shown, bool vanillaArms)
     {
-        VanillaArmsShown = !shown || vanillaArms;
         if (!shown || state.BodyRenderer == null || state.OriginalBodyMesh == null)
         {
             Restore();
@@ -44,6 +43,7 @@ internal static class FirstPersonBody
             original = state.OriginalBodyMesh;
             originalShadows = body.shadowCastingMode;
         }
+        VanillaArmsShown = vanillaArms;
 
         headless = MeshSurgery.GetOrCreateHeadlessMesh(original, body, state.HeadBone);
         headlessArmless = vanillaArms

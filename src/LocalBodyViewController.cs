@@ -95,7 +95,8 @@ internal static class LocalBodyViewController
         HeldItemCopy.Place();
 
         MoreCompanyCompat.ApplyLocalCosmeticVisibility(state, player, LocalBodyShown, FirstPersonBody.VanillaArmsShown, hiddenWithBody);
-        MoreCompanyCompat.CollectRiggedBodies(state.HeadBone, RiggedRenderers);
+        // Only a shown body has rigged cosmetics to draw headless; held back, they go with it.
+        MoreCompanyCompat.CollectRiggedBodies(LocalBodyShown ? state.HeadBone : null, RiggedRenderers);
         RiggedCandidates.Clear();
         foreach (var renderer in RiggedRenderers)
         {
@@ -122,6 +123,8 @@ internal static class LocalBodyViewController
             state.Shift.Reset();
             state.RayGate.Reset();
             SetArms(state.Player, true);
+            // As for a body that is neither shown nor held back: the cosmetics' renderers go back on.
+            MoreCompanyCompat.ApplyLocalCosmeticVisibility(state, state.Player, false, false, false);
         }
         state = null;
         LocalBodyShown = false;
@@ -335,7 +338,6 @@ internal static class LocalBodyViewController
     // Runs after every LateUpdate of the frame, so the game has placed the items for it.
     private static void OnBeginContext(ScriptableRenderContext context, List<Camera> cameras)
     {
-        PickupPose.Apply();
         HeldItemCopy.BeginFrame();
     }
 
@@ -347,6 +349,8 @@ internal static class LocalBodyViewController
             var amount = LocalBodyShown && camera == state.GameplayCamera ? state.Shift.BackAmount : 0f;
             BodyBack.Apply(state.Hips, camera, state.Shift.BackDir, amount);
         }
+        // Placed per camera, at the hand as this camera draws it.
+        PickupPose.Apply();
         FirstPersonBody.ApplyForCamera(camera);
         MoreCompanyCompat.ApplyForCamera(camera);
         CosmeticBodyView.ApplyForCamera(camera);

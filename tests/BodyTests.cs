@@ -16,6 +16,8 @@ public class BodyTests
     {
         var host = Host.Load();
         var player = host.Spawn();
+        // The body's own arms from the first frame it is shown.
+        Assert.False(player.thisPlayerModelArms.enabled);
         var original = player.thisPlayerModel.sharedMesh;
         var seen = host.Render(_ => player.thisPlayerModel.sharedMesh);
 

@@ -121,8 +121,13 @@ public class CosmeticTests
         ConfigManager.ShowCosmetics.Value = false;
         host.Frames(1);
         Assert.Equal((true, true), host.Render(_ => (skinned.enabled, trim.enabled))[player.gameplayCamera]);
+        // Held back by another mod, it goes with the body for every camera, and comes back at the round's end.
+        FirstPersonViewApi.ExternalSuppression = 1f;
+        host.Frames(1);
+        Assert.All(host.Render(_ => skinned.enabled || trim.enabled).Values, Assert.False);
 
         StartOfRound.Instance.EndOfGame();
+        Assert.True(skinned.enabled && trim.enabled);
         Assert.Same(original, skinned.sharedMesh);
         Assert.Null(GameObject.Find("FPVCosmeticShadowProxy"));
     }

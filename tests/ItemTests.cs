@@ -63,18 +63,25 @@ public class ItemTests
         var host = Host.Load();
         var player = host.Spawn();
         var item = PlaceholderPlayer.SpawnItem<GrabbableObject>("Cup", new Vector3(0f, 0.15f, 0.8f));
-        host.LookTo(63f);
+        host.Settle(63f, 100);
         player.BeginGrabObject();
         Assert.Same(item, player.currentlyGrabbingObject);
 
-        var seen = host.Render(_ => item.transform.position);
-        Players.GetHeldPose(player.serverItemHolder, item.itemProperties, out var hand, out _);
-        AssertNear(hand, seen[host.Other]);
+        // Each camera sees it in the hand as that camera draws the body, moved back or not.
+        Vector3 Gap(Camera camera)
+        {
+            Players.GetHeldPose(player.serverItemHolder, item.itemProperties, out var hand, out _);
+            return hand - item.transform.position;
+        }
+        Assert.True(host.State.Shift.BackAmount > 0.1f);
+        var gaps = host.Render(Gap);
+        AssertNear(Vector3.zero, gaps[player.gameplayCamera]);
+        AssertNear(Vector3.zero, gaps[host.Other]);
 
         ConfigManager.VanillaArmsItems.Value = "Cup";
         player.isSprinting = true;
         host.Frames(5);
-        seen = host.Render(_ => item.transform.position);
+        var seen = host.Render(_ => item.transform.position);
         Assert.True((seen[host.Other] - player.localItemHolder.position).magnitude < 0.2f);
     }
 
