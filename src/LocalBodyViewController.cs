@@ -265,12 +265,11 @@ internal static class LocalBodyViewController
 
         shift.Value = target > shift.Value ? Mathf.Min(target, shift.Value + cap) : Mathf.Max(target, shift.Value - release);
 
-        // The hips go back along the view flattened onto the container's ground plane, less what the
-        // eye already stands ahead of the head base.
+        // The hips go back along the view flattened onto the container's ground plane, by the whole
+        // need: it is measured from the eye, so the eye's lead over the head base is already in it.
         var flat = Vector3.ProjectOnPlane(camera.transform.forward, container.up);
         shift.BackDir = flat.sqrMagnitude > 1e-6f ? flat.normalized : container.forward;
-        shift.Travel = Mathf.Max(0f, Vector3.Dot(offset, shift.BackDir));
-        shift.BackAmount = BodyBack.GetAmount(shift.Value * (1f - FirstPersonViewApi.ExternalSuppression), shift.Travel);
+        shift.BackAmount = BodyBack.GetAmount(shift.Value * (1f - FirstPersonViewApi.ExternalSuppression), 0f);
     }
 
     /// <summary>
@@ -349,8 +348,10 @@ internal static class LocalBodyViewController
             var amount = LocalBodyShown && camera == state.GameplayCamera ? state.Shift.BackAmount : 0f;
             BodyBack.Apply(state.Hips, camera, state.Shift.BackDir, amount);
         }
-        // Placed per camera, at the hand as this camera draws it.
+        // Placed per camera, at the hand as this camera draws it, as is the cruiser key.
         PickupPose.Apply();
+        if (VehicleControllerPatch.Placed != null)
+            VehicleControllerPatch.Update_Key_Postfix(VehicleControllerPatch.Placed);
         FirstPersonBody.ApplyForCamera(camera);
         MoreCompanyCompat.ApplyForCamera(camera);
         CosmeticBodyView.ApplyForCamera(camera);

@@ -205,9 +205,21 @@ public class ItemTests
         AssertNear(hand.position + hand.rotation * Constants.Cruiser.KeyPositionOffset, cruiser.keyObject.transform.position);
         Assert.True(Quaternion.Angle(hand.rotation * Quaternion.Euler(Constants.Cruiser.KeyRotationOffset), cruiser.keyObject.transform.rotation) < 0.01f);
 
-        // Another vehicle, or a hidden body, keeps the game's own placement.
+        // Each camera sees it in the hand as that camera draws the body, moved back or not.
+        host.Settle(63f, 100);
+        Assert.True(host.State.Shift.BackAmount > 0.1f);
+        var gaps = host.Render(_ => hand.position + hand.rotation * Constants.Cruiser.KeyPositionOffset - cruiser.keyObject.transform.position);
+        AssertNear(Vector3.zero, gaps[player.gameplayCamera]);
+        AssertNear(Vector3.zero, gaps[host.Other]);
+
+        // Another vehicle, the vanilla arms, or a hidden body, keeps the game's own placement.
         cruiser.vehicleID = 1;
         host.Frames(1);
+        AssertNear(player.localItemHolder.position, cruiser.keyObject.transform.position);
+        cruiser.vehicleID = 0;
+        ConfigManager.VanillaArmsItems.Value = "Flashlight";
+        PlaceholderPlayer.Hold(player, PlaceholderPlayer.SpawnItem<FlashlightItem>("Flashlight", Vector3.zero));
+        host.Frames(2);
         AssertNear(player.localItemHolder.position, cruiser.keyObject.transform.position);
     }
 

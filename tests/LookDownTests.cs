@@ -19,6 +19,9 @@ public class LookDownTests
     {
         var host = Host.Load();
         var player = host.Spawn();
+        // As on a real head, the eye stands ahead of the head base.
+        var container = player.cameraContainer.localPosition;
+        player.cameraContainer.localPosition = new Vector3(container.x, container.y, 0.06f);
         var hips = host.State.Hips;
         var rest = hips.position;
         host.Settle(70f, 100);
@@ -35,7 +38,7 @@ public class LookDownTests
         // Held back halfway by another mod, half the shift is carried out.
         FirstPersonViewApi.ExternalSuppression = 0.5f;
         host.Frames(1);
-        Assert.Equal(Mathf.Max(0f, shift.Value * 0.5f - shift.Travel), shift.BackAmount, 5);
+        Assert.Equal(shift.Value * 0.5f, shift.BackAmount, 5);
     }
 
     [Fact]
