@@ -348,10 +348,12 @@ internal static class LocalBodyViewController
             var amount = LocalBodyShown && camera == state.GameplayCamera ? state.Shift.BackAmount : 0f;
             BodyBack.Apply(state.Hips, camera, state.Shift.BackDir, amount);
         }
-        // Placed per camera, at the hand as this camera draws it, as is the cruiser key.
+        // Placed per camera, at the hand as this camera draws it, as are the cruiser key and the
+        // held item's copies.
         PickupPose.Apply();
         if (VehicleControllerPatch.Placed != null)
             VehicleControllerPatch.Update_Key_Postfix(VehicleControllerPatch.Placed);
+        HeldItemCopy.Place();
         FirstPersonBody.ApplyForCamera(camera);
         MoreCompanyCompat.ApplyForCamera(camera);
         CosmeticBodyView.ApplyForCamera(camera);

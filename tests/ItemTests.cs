@@ -46,6 +46,15 @@ public class ItemTests
         // The frame's end gives the item its own flags back.
         Assert.False(source.forceRenderingOff);
         Assert.Equal(ShadowCastingMode.On, source.shadowCastingMode);
+        // Looking down, the first-person camera gets the copy's shadow at the hand as it draws the body.
+        host.Settle(63f, 100);
+        Assert.True(host.State.Shift.BackAmount > 0.1f);
+        var gaps = host.Render(camera =>
+        {
+            Players.GetHeldPose(player.serverItemHolder, item.itemProperties, out var at, out _);
+            return at - copy.transform.position;
+        });
+        AssertNear(Vector3.zero, gaps[player.gameplayCamera]);
 
         // With the body's own arms, or the setting off, there is no copy.
         ConfigManager.ItemInBodyHand.Value = false;
