@@ -92,7 +92,6 @@ internal static class LocalBodyViewController
         }
 
         HeldItemCopy.Track(state, player, held, LocalBodyShown, FirstPersonBody.VanillaArmsShown);
-        HeldItemCopy.Place();
 
         MoreCompanyCompat.ApplyLocalCosmeticVisibility(state, player, LocalBodyShown, FirstPersonBody.VanillaArmsShown, hiddenWithBody);
         // Only a shown body has rigged cosmetics to draw headless; held back, they go with it.

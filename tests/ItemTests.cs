@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Xunit;
@@ -23,6 +24,13 @@ public class ItemTests
     {
         Assert.True((expected - actual).magnitude < 1e-4f, $"expected {expected}, got {actual}");
     }
+
+    // How far the placed object stands from the item's pose on the body hand, as each camera begins.
+    private static System.Func<Camera, Vector3> GapToHand(PlayerControllerB player, GrabbableObject item, Transform placed) => camera =>
+    {
+        Players.GetHeldPose(player.serverItemHolder, item.itemProperties, out var hand, out _);
+        return hand - placed.position;
+    };
 
     [Fact]
     public void OtherCamerasSeeACopyOfTheHeldItemInTheBodyHand()
@@ -49,11 +57,7 @@ public class ItemTests
         // Looking down, the first-person camera gets the copy's shadow at the hand as it draws the body.
         host.Settle(63f, 100);
         Assert.True(host.State.Shift.BackAmount > 0.1f);
-        var gaps = host.Render(camera =>
-        {
-            Players.GetHeldPose(player.serverItemHolder, item.itemProperties, out var at, out _);
-            return at - copy.transform.position;
-        });
+        var gaps = host.Render(GapToHand(player, item, copy.transform));
         AssertNear(Vector3.zero, gaps[player.gameplayCamera]);
 
         // With the body's own arms, or the setting off, there is no copy.
@@ -77,13 +81,8 @@ public class ItemTests
         Assert.Same(item, player.currentlyGrabbingObject);
 
         // Each camera sees it in the hand as that camera draws the body, moved back or not.
-        Vector3 Gap(Camera camera)
-        {
-            Players.GetHeldPose(player.serverItemHolder, item.itemProperties, out var hand, out _);
-            return hand - item.transform.position;
-        }
         Assert.True(host.State.Shift.BackAmount > 0.1f);
-        var gaps = host.Render(Gap);
+        var gaps = host.Render(GapToHand(player, item, item.transform));
         AssertNear(Vector3.zero, gaps[player.gameplayCamera]);
         AssertNear(Vector3.zero, gaps[host.Other]);
 
