@@ -17,11 +17,11 @@ namespace FirstPersonView
         /// </summary>
         internal sealed class Shape
         {
-            public readonly Vector3[] Positions = new Vector3[58];
-            public readonly BoneWeight[] Weights = new BoneWeight[58];
-            public readonly Vector3[] Normals = new Vector3[58];
-            public readonly Vector4[] Tangents = new Vector4[58];
-            public readonly Vector2[] Uvs = new Vector2[58];
+            public readonly Vector3[] Positions = new Vector3[CapCount];
+            public readonly BoneWeight[] Weights = new BoneWeight[CapCount];
+            public readonly Vector3[] Normals = new Vector3[CapCount];
+            public readonly Vector4[] Tangents = new Vector4[CapCount];
+            public readonly Vector2[] Uvs = new Vector2[CapCount];
             public readonly List<int> Indices = new List<int>();
             public Vector3 Up;
             public Vector3 Mean;
@@ -33,12 +33,12 @@ namespace FirstPersonView
             /// Rim positions are welded to integer keys, so split copies of a rim vertex at the
             /// same spot map to one rim index.
             /// </summary>
-            public readonly Dictionary<(int, int, int), int> Keys = new Dictionary<(int, int, int), int>(19);
+            public readonly Dictionary<(int, int, int), int> Keys = new Dictionary<(int, int, int), int>(RimCount);
             /// <summary>
             /// For each rim index i, this holds the start offset in the kept list of the one
             /// triangle that owns the edge from i to i + 1.
             /// </summary>
-            public readonly int[] Edges = new int[19];
+            public readonly int[] Edges = new int[RimCount];
         }
 
         private const int RimCount = 19;
@@ -140,24 +140,24 @@ namespace FirstPersonView
             result.Up = GetNormal(rim);
             result.Mean = GetMean(rim);
             // Builds a 2D frame in the rim plane. It degenerates if Up is parallel to world up.
-            var slopeX = Vector3.Cross(Vector3.up, result.Up).normalized;
-            var slopeY = Vector3.Cross(result.Up, slopeX);
-            var lambda = new double[RimCount];
-            var px = new double[RimCount];
+            var axisX = Vector3.Cross(Vector3.up, result.Up).normalized;
+            var axisY = Vector3.Cross(result.Up, axisX);
+            var planeX = new double[RimCount];
+            var planeY = new double[RimCount];
             var apex = Vector3.zero;
             for (var i = 0; i < RimCount; i++)
             {
                 var offset = rim[i] - result.Mean;
-                lambda[i] = Vector3.Dot(offset, slopeX);
-                px[i] = Vector3.Dot(offset, slopeY);
+                planeX[i] = Vector3.Dot(offset, axisX);
+                planeY[i] = Vector3.Dot(offset, axisY);
             }
 
             // The polygon centroid is used rather than the vertex mean, so uneven rim spacing does
             // not pull the apex.
-            GetCentroid(lambda, px, out var centreX, out var centreY);
+            GetCentroid(planeX, planeY, out var centreX, out var centreY);
             // Mean value coordinates of the centroid, so the weighted rim points reproduce the
             // centroid and give smooth weights inside a possibly non-convex rim.
-            var coordinate = GetMeanValue(lambda, px, centreX, centreY);
+            var coordinate = GetMeanValue(planeX, planeY, centreX, centreY);
             for (var i = 0; i < RimCount; i++) apex += rim[i] * (float)coordinate[i];
 
             for (var i = 0; i < RimCount; i++)
@@ -440,29 +440,29 @@ namespace FirstPersonView
             var rimNormals = new Vector3[RimCount];
             for (var i = 0; i < RimCount; i++)
             {
-                var outer = Vector3.zero;
+                var unmoved = Vector3.zero;
                 var all = Vector3.zero;
-                AddRimNormals(vertices, original, normals, kept, rim, rim.Edges[(i + RimCount - 1) % RimCount], i, ref outer, ref all);
-                AddRimNormals(vertices, original, normals, kept, rim, rim.Edges[i], i, ref outer, ref all);
+                AddRimNormals(vertices, original, normals, kept, rim, rim.Edges[(i + RimCount - 1) % RimCount], i, ref unmoved, ref all);
+                AddRimNormals(vertices, original, normals, kept, rim, rim.Edges[i], i, ref unmoved, ref all);
                 // Prefers normals from vertices that did not move from the rest pose, and falls
                 // back to all matching vertices only when none exist.
-                rimNormals[i] = (outer.sqrMagnitude > 0f ? outer : all).normalized;
+                rimNormals[i] = (unmoved.sqrMagnitude > 0f ? unmoved : all).normalized;
             }
             return rimNormals;
         }
 
         private static void AddRimNormals(Vector3[] vertices, Vector3[] original, Vector3[] normals,
-            List<int> kept, Rim rim, int triangle, int index, ref Vector3 outer, ref Vector3 all)
+            List<int> kept, Rim rim, int triangle, int index, ref Vector3 unmoved, ref Vector3 all)
         {
             for (var j = 0; j < 3; j++)
             {
-                var index2 = kept[triangle + j];
+                var vertex = kept[triangle + j];
                 // Only corners at this rim slot count, because a rim edge triangle also touches
                 // the neighbouring rim vertex.
-                if (rim.Keys.TryGetValue(GetKey(vertices[index2]), out var rimIndex) && rimIndex == index)
+                if (rim.Keys.TryGetValue(GetKey(vertices[vertex]), out var rimIndex) && rimIndex == index)
                 {
-                    all += normals[index2];
-                    if ((vertices[index2] - original[index2]).sqrMagnitude <= MovedTolerance) outer += normals[index2];
+                    all += normals[vertex];
+                    if ((vertices[vertex] - original[vertex]).sqrMagnitude <= MovedTolerance) unmoved += normals[vertex];
                 }
             }
         }
