@@ -67,16 +67,16 @@ namespace FirstPersonView
                 return;
             }
 
-            // Here "vanilla" holds the names published last time, so an item seen before is never
-            // added again, even after it was removed from a list.
-            var vanilla = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var body = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            Fill(vanilla, ConfigManager.InstalledItemNames.Value);
+            // The names published last time, so an item seen before is never added again, even
+            // after it was removed from a list.
+            var published = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var listed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            Fill(published, ConfigManager.InstalledItemNames.Value);
             // Both arms lists, so an item already placed in either is left alone.
-            Fill(body, ConfigManager.VanillaArmsItems.Value + "," + ConfigManager.BodyArmsItems.Value);
+            Fill(listed, ConfigManager.VanillaArmsItems.Value + "," + ConfigManager.BodyArmsItems.Value);
 
             // Starts from the earlier names, so items no longer loaded stay in the published list.
-            var installed = new SortedSet<string>(vanilla, StringComparer.OrdinalIgnoreCase);
+            var installed = new SortedSet<string>(published, StringComparer.OrdinalIgnoreCase);
             var added = new List<string>();
             foreach (Item item in round.allItemsList.itemsList)
             {
@@ -89,13 +89,13 @@ namespace FirstPersonView
                 string name = item.itemName.Trim();
                 installed.Add(name);
 
-                if (vanilla.Contains(name) || body.Contains(name) || item.twoHanded || item.twoHandedAnimation
+                if (published.Contains(name) || listed.Contains(name) || item.twoHanded || item.twoHandedAnimation
                     || !PointsWithItem(item.spawnPrefab))
                 {
                     continue;
                 }
 
-                body.Add(name);
+                listed.Add(name);
                 added.Add(name);
             }
 
