@@ -35,15 +35,15 @@ internal static class MotionCap
         Quaternion inverse = Quaternion.Inverse(look);
         Vector3 spin = inverse * GetSpin(look * Quaternion.Inverse(last));
         Vector3 drift = inverse * (offset - lastOffset);
-        Vector3 fromGaze = inverse * -up;
-        Vector3 flat = GetFlat(fromGaze);
+        Vector3 down = inverse * -up;
+        Vector3 flat = GetFlat(down);
         // Height of the head offset above the pivot along world up, plus a small fixed margin;
         // this is the drop a ray must cover to reach the body.
         float reserve = Vector3.Dot(offset, up) + 0.04f;
         float scale = Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
         // A baseline allowance that grows with frame time, so the cap never reaches zero when the
         // head is still.
-        float floats = 0.036f * delta;
+        float baseline = 0.036f * delta;
 
         cap = float.MaxValue;
         release = float.MaxValue;
@@ -54,34 +54,34 @@ internal static class MotionCap
             // With fov 60 and aspect 1.5 the tangent is about 0.577, so the corner ray is (0.866,
             // -0.577, 1) before normalising.
             Vector3 ray = new Vector3(PointX[i] * scale * aspect, PointY[i] * scale, 1f).normalized;
-            float descent = Vector3.Dot(ray, fromGaze);
+            float descent = Vector3.Dot(ray, down);
             // Distance along the ray to fall through the reserve; a ray that barely points down is
             // treated as reaching far, at FarDistance.
-            float probeStep = descent > MinSlope ? reserve / descent : FarDistance;
+            float probeDistance = descent > MinSlope ? reserve / descent : FarDistance;
 
             // The floor keeps the offset term from blowing up when the ray meets the body almost
             // at once.
-            probeStep = Mathf.Max(probeStep, MinDistance);
+            probeDistance = Mathf.Max(probeDistance, MinDistance);
 
             // Angular speed in degrees at this ray: rotation directly, plus translation turned
             // into an angle at the probe distance.
-            float mechanical =
+            float angularSpeed =
                 Vector3.Cross(spin, ray).magnitude
-                + Vector3.Cross(drift, ray).magnitude / probeStep * Mathf.Rad2Deg;
+                + Vector3.Cross(drift, ray).magnitude / probeDistance * Mathf.Rad2Deg;
             // The floor keeps the division below from dividing by zero when down lies along the
             // ray.
-            float push = Mathf.Max(Vector3.Cross(flat, ray).magnitude / probeStep * Mathf.Rad2Deg * ProbeStep, MinPush);
+            float push = Mathf.Max(Vector3.Cross(flat, ray).magnitude / probeDistance * Mathf.Rad2Deg * ProbeStep, MinPush);
             float pixels = 0.9f / push;
 
             // The tightest sample point wins; the release cap uses a larger alpha, so it is never
             // tighter than the gate cap for the default alphas.
-            cap = Mathf.Min(cap, pixels * (gateAlpha * mechanical + floats));
-            release = Mathf.Min(release, pixels * (releaseAlpha * mechanical + floats));
+            cap = Mathf.Min(cap, pixels * (gateAlpha * angularSpeed + baseline));
+            release = Mathf.Min(release, pixels * (releaseAlpha * angularSpeed + baseline));
 
             // The middle sample point stands for the motion reported to the caller.
             if (i == 1)
             {
-                motion = mechanical;
+                motion = angularSpeed;
             }
         }
 
