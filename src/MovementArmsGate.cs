@@ -11,7 +11,7 @@ namespace FirstPersonView
         private const float WallWeightThreshold = 0.01f;
 
         // Seconds a new state must hold before it takes effect.
-        private const float PeekDropDelay = 0.05f;
+        private const float SwitchDelay = 0.05f;
         private const float ReturnDelay = 0.25f;
 
         // Advances the debounce timer and returns the debounced state.
@@ -39,7 +39,7 @@ namespace FirstPersonView
                 state.MovementArmsTimer += deltaTime;
                 // Switching to vanilla arms waits 0.05 s and returning waits 0.25 s, about 3 and
                 // 15 frames at 60 fps.
-                float delay = keep ? PeekDropDelay : ReturnDelay;
+                float delay = keep ? SwitchDelay : ReturnDelay;
                 if (state.MovementArmsTimer >= delay)
                 {
                     state.MovementArmsActive = keep;
