@@ -52,11 +52,11 @@ namespace FirstPersonView
                 CollectBones(player);
             if (bones.Length == 0) return;
 
-            bool recoil = player.isPlayerControlled && !player.isPlayerDead && Players.IsActivelyHolding(player);
-            bool swinging = recoil && Players.IsSwingingShovelLike(player);
+            bool holding = player.isPlayerControlled && !player.isPlayerDead && Players.IsActivelyHolding(player);
+            bool swinging = holding && Players.IsSwingingShovelLike(player);
             // Must run before swung is updated, because it compares with last frame's swinging to
             // spot the start of a swing.
-            UpdateFrozen(player, recoil, swinging);
+            UpdateFrozen(player, holding, swinging);
             swung = swinging;
 
             if (swinging || frozen)
