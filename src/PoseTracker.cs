@@ -24,7 +24,7 @@ internal sealed class PoseTracker
     /// </summary>
     private readonly float[] bandTime = new float[6];
 
-    private object enemy;
+    private object enemyType;
     private int enemyHash;
     private int clipHeld;
 
@@ -306,9 +306,7 @@ internal sealed class PoseTracker
 
         if (!ClipHashes.TryGetValue(id, out hash))
         {
-            string name = current.name;
-
-            hash = Animator.StringToHash(name);
+            hash = Animator.StringToHash(current.name);
             ClipHashes[id] = hash;
         }
 
@@ -333,9 +331,9 @@ internal sealed class PoseTracker
         }
 
         // The name hash is recomputed only when the enemy type changes.
-        if (!ReferenceEquals(type, enemy))
+        if (!ReferenceEquals(type, enemyType))
         {
-            enemy = type;
+            enemyType = type;
             enemyHash = Animator.StringToHash(type.enemyName ?? "Enemy");
         }
 
