@@ -70,8 +70,8 @@ internal readonly struct NeedView
         }
 
         float angleRad = angle * Mathf.Deg2Rad;
-        float sino = Mathf.Sin(angleRad);
-        float coso = Mathf.Cos(angleRad);
+        float sinAngle = Mathf.Sin(angleRad);
+        float cosAngle = Mathf.Cos(angleRad);
         // Pivot and points are turned into the yaw frame: zCamera is sideways and xCamera is
         // forward.
         float px = pivot.x * sinYaw + pivot.z * cosYaw;
@@ -85,8 +85,8 @@ internal readonly struct NeedView
             float height = offset.y - pivot.y;
             float along = xCamera - px;
             // Points are rolled about the pivot by the lean angle before the pitch is applied.
-            float rolledHeight = pivot.y + height * coso - along * sino;
-            float rolledHorizontal = px + height * sino + along * coso;
+            float rolledHeight = pivot.y + height * cosAngle - along * sinAngle;
+            float rolledHorizontal = px + height * sinAngle + along * cosAngle;
             float upCamera = rolledHeight * cosPitch + rolledHorizontal * sinPitch;
             float inward = rolledHorizontal * cosPitch - rolledHeight * sinPitch;
             // Each of the three bounds is a pitch-like stretch; a point is inside once any bound
